@@ -222,6 +222,17 @@ namespace EvmeVia.Hardware.HarpiaDaq
             }
         }
 
+        public int Latency { get; private set; } = 50;
+        public void SetLatency(int latency)
+        {
+            this.ftStatus = this.FtdiDevice.SetLatency((byte)latency);
+            if (((uint)ftStatus != 0))
+            {
+                throw new DaqException($"Error setting latency {ftStatus}");
+            }
+            this.Latency = latency;
+        }
+
 
         public void ConfigureStartTrigger(TriggerChannel triggerSource)
         {

@@ -1,0 +1,7 @@
+namespace EvmeVia.Abstractions
+{
+    public enum ClockChannel
+    {
+        InternalHarpia = 0
+    }
+}

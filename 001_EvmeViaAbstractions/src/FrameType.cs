@@ -1,0 +1,6 @@
+namespace EvmeVia.Abstractions
+{
+    public enum FrameType
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace EvmeVia.Abstractions
+{
+    public enum SampleClockActiveEdge
+    {
+        Rising = 0
+    }
+}

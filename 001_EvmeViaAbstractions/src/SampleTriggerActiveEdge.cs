@@ -1,0 +1,7 @@
+namespace EvmeVia.Abstractions
+{
+    public enum SampleTriggerActiveEdge
+    {
+        Rising = 0
+    }
+}

@@ -1,0 +1,7 @@
+namespace EvmeVia.Abstractions
+{
+    public enum TriggerChannel
+    {
+        None = 0
+    }
+}

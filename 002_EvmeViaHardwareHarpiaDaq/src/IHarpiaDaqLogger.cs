@@ -1,0 +1,7 @@
+namespace EvmeVia.Hardware.HarpiaDaq
+{
+    public interface IHarpiaDaqLogger
+    {
+        void LogEvent(string message);
+    }
+}
