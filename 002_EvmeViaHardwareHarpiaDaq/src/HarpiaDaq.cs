@@ -317,7 +317,7 @@ namespace EvmeVia.Hardware.HarpiaDaq
                 {
                     // Oversized requests go through the chunked path. That path calls
                     // GetAnalogChannelsData with the serial flag, so each chunk comes back here.
-                    return this.GetMultipleAcquisitionAnalogChannelsData();
+                    return this.GetMultipleAcquisitionAnalogChannelsData(true);
                 }
 
                 if (IsBusy) throw new DaqException("Acquisition invoked when device is busy. Check IsBusy flag before acquisition attempt");
