@@ -17,7 +17,7 @@ namespace EvmeVia.Hardware.HarpiaDaq
         public const int TimeoutRetriesMax = 5;
 
         public uint UsbInTransferSize { get; set; } = 4096;
-        public int MaxDatapoints { get; private set; } = 16777216;
+        public int MaxDatapoints { get; private set; } = 16777215;
         public bool IsBusy { get; private set; } = false;
         public bool ReverseSignals { get; set; } = false;
         public int AcquisitionTimeout { get; set; } = 5000;
@@ -321,7 +321,7 @@ namespace EvmeVia.Hardware.HarpiaDaq
                 }
 
                 if (IsBusy) throw new DaqException("Acquisition invoked when device is busy. Check IsBusy flag before acquisition attempt");
-                this.myEvent = new AutoResetEvent(false);
+                if (this.myEvent == null) this.myEvent = new AutoResetEvent(false);
                 IsBusy = true;
                 DateTime tParse = DateTime.Now;
 
@@ -494,7 +494,7 @@ namespace EvmeVia.Hardware.HarpiaDaq
 
                 if (IsBusy) throw new DaqException("Acquisition invoked when device is busy. Check IsBusy flag before acquisition attempt");
                 IsBusy = true;
-                this.myEvent = new AutoResetEvent(false);
+                if (this.myEvent == null) this.myEvent = new AutoResetEvent(false);
                 DateTime tParse = DateTime.Now;
 
 
@@ -821,7 +821,7 @@ namespace EvmeVia.Hardware.HarpiaDaq
                     channel.Enable();
                 }
                 channelEnableString = Regex.Replace(channelEnableString, @"\s+", "");
-                foreach (var channel in channelEnableString.Split(',', ';'))
+                foreach (var channel in channelEnableString.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     // Only the last character of each token is used as the index, so "AI3" and
                     // "CH3" both mean 3, and channels above 9 cannot be named.
@@ -843,7 +843,7 @@ namespace EvmeVia.Hardware.HarpiaDaq
                 }
                 if (channelEnableString == "") return;
                 channelEnableString = Regex.Replace(channelEnableString, @"\s+", "");
-                foreach (var channel in channelEnableString.Split(',', ';'))
+                foreach (var channel in channelEnableString.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     if (Int32.TryParse(channel.Last().ToString(), out int index))
                     {
@@ -892,7 +892,7 @@ namespace EvmeVia.Hardware.HarpiaDaq
             public List<Tuple<double, double, double>> SupportedRanges = new List<Tuple<double, double, double>>
                 {
                     new Tuple<double, double, double>(0, 0, 0),
-                    new Tuple<double, double, double>(0, -5.12, 5.12),
+                    new Tuple<double, double, double>(0, 5.12, 5.12),
                     new Tuple<double, double, double>(-5, 5, 10.0),
                     new Tuple<double, double, double>(-5.12, 5.12, 10.24),
                     new Tuple<double, double, double>(0, 10.00, 10.00),

@@ -119,7 +119,6 @@ namespace FTD2XX_NET
             bytesWritten = 0;
             if (!isOpen) return FT_STATUS.FT_INVALID_HANDLE;
             int points = (data[4] << 16) | (data[5] << 8) | data[6];
-            if (points == 0) points = 1 << 24;
             int softSpan = (data[7] << 16) | (data[8] << 8) | data[9];
             var sample = new List<byte>();
             for (int channel = 0; channel < InputVoltages.Length; channel++)
