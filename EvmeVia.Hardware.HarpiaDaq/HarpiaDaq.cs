@@ -142,7 +142,7 @@ namespace EvmeVia.Hardware.HarpiaDaq
             this.FtdiDevice.Close();
             this.ftStatus = this.FtdiDevice.OpenByIndex((uint)this.Device.DataChannelNumber);
             this.ftStatus = this.FtdiDevice.InTransferSize(UsbInTransferSize);
-            if (((uint)ftStatus != 0))
+            if (ftStatus != FTDI.FT_STATUS.FT_OK)
             {
                 throw new DaqException($"Error setting transfer size for USB IN request {ftStatus}");
             }
@@ -150,23 +150,23 @@ namespace EvmeVia.Hardware.HarpiaDaq
             if (isSync)
             {
                 this.ftStatus = this.FtdiDevice.SetLatency(50);
-                if (((uint)ftStatus != 0))
+                if (ftStatus != FTDI.FT_STATUS.FT_OK)
                 {
                     throw new DaqException($"Error setting latency {ftStatus}");
                 }
                 this.ftStatus = this.FtdiDevice.SetBitMode(0xFF, 0x00);
-                if (((uint)ftStatus != 0))
+                if (ftStatus != FTDI.FT_STATUS.FT_OK)
                 {
                     throw new DaqException($"Error while setting bit mode {this.Device.DataChannelNumber}.");
                 }
                 // Bit mode is reset with mode 0 before mode 0x40 is applied in the sync case.
                 this.ftStatus = this.FtdiDevice.SetBitMode(0xFF, 0x40);
-                if (((uint)ftStatus != 0))
+                if (ftStatus != FTDI.FT_STATUS.FT_OK)
                 {
                     throw new DaqException($"Error while setting bit mode {this.Device.DataChannelNumber}.");
                 }
                 this.ftStatus = this.FtdiDevice.SetFlowControl(256, 0, 0);
-                if (((uint)ftStatus != 0))
+                if (ftStatus != FTDI.FT_STATUS.FT_OK)
                 {
                     throw new DaqException($"Error while setting flow control.");
                 }
@@ -174,17 +174,17 @@ namespace EvmeVia.Hardware.HarpiaDaq
             else
             {
                 this.ftStatus = this.FtdiDevice.SetLatency(50);
-                if (((uint)ftStatus != 0))
+                if (ftStatus != FTDI.FT_STATUS.FT_OK)
                 {
                     throw new DaqException($"Error setting latency {ftStatus}");
                 }
                 this.ftStatus = this.FtdiDevice.SetBitMode(0xFF, 0x00);
-                if (((uint)ftStatus != 0))
+                if (ftStatus != FTDI.FT_STATUS.FT_OK)
                 {
                     throw new DaqException($"Error while setting bit mode {this.Device.DataChannelNumber}.");
                 }
                 this.ftStatus = this.FtdiDevice.SetFlowControl(256, 0, 0);
-                if (((uint)ftStatus != 0))
+                if (ftStatus != FTDI.FT_STATUS.FT_OK)
                 {
                     throw new DaqException($"Error while setting flow control.");
                 }
@@ -195,7 +195,7 @@ namespace EvmeVia.Hardware.HarpiaDaq
             this.FtdiDevice.Purge((uint)(FTDI.FT_PURGE.FT_PURGE_RX));
             this.FtdiDevice.Purge((uint)(FTDI.FT_PURGE.FT_PURGE_TX));
 
-            if (((uint)ftStatus != 0))
+            if (ftStatus != FTDI.FT_STATUS.FT_OK)
             {
                 throw new DaqException($"Error while opening the FTDI channel {this.Device.DataChannelNumber}.");
             }
@@ -226,7 +226,7 @@ namespace EvmeVia.Hardware.HarpiaDaq
         public void SetLatency(int latency)
         {
             this.ftStatus = this.FtdiDevice.SetLatency((byte)latency);
-            if (((uint)ftStatus != 0))
+            if (ftStatus != FTDI.FT_STATUS.FT_OK)
             {
                 throw new DaqException($"Error setting latency {ftStatus}");
             }
@@ -375,7 +375,7 @@ namespace EvmeVia.Hardware.HarpiaDaq
                 while (this.dataCntr != daqDataLength)
                 {
                     var rxStatus = FtdiDevice.GetRxBytesAvailable(ref rxBytesAwaiting);
-                    if ((uint)rxStatus != 0)
+                    if (rxStatus != FTDI.FT_STATUS.FT_OK)
                     {
                         throw new DaqException("FTDI GetRxBytesAwaiting not OK");
                     }
@@ -400,11 +400,10 @@ namespace EvmeVia.Hardware.HarpiaDaq
                             dataChunkRead = new byte[rxBytesAwaiting];
                         }
                     }
-                    uint length = rxBytesAwaiting;
                     uint bytesRead = 0;
                     // The request is rounded down to a multiple of 3 so each copy into myDataRead
                     // ends on a sample boundary. The decoding after the loop assumes this.
-                    ftStatus = this.FtdiDevice.Read(dataChunkRead, (length/3)*3, ref bytesRead);
+                    ftStatus = this.FtdiDevice.Read(dataChunkRead, (rxBytesAwaiting/3)*3, ref bytesRead);
                     Array.Copy(dataChunkRead, 0, myDataRead, this.dataCntr, bytesRead);
                     this.dataCntr += bytesRead;
                     if (bytesRead != 0) chunkCntr++;
@@ -419,11 +418,11 @@ namespace EvmeVia.Hardware.HarpiaDaq
                     // Each sample is 3 bytes. The 18-bit code is byte ix+2 in bits 17..10, byte
                     // ix+1 in bits 9..2 and the top two bits of byte ix in bits 1..0. The low six
                     // bits of byte ix carry the range and channel fields instead.
-                    inWord = (((ulong)myDataRead[ix + 2]) << 10) | (((ulong)myDataRead[ix + 1]) << 2) | (uint)((((uint)myDataRead[ix]) & 0xC0) >> 6);
+                    inWord = (((ulong)myDataRead[ix + 2]) << 10) | (((ulong)myDataRead[ix + 1]) << 2) | (((uint)myDataRead[ix] & 0xC0) >> 6);
                     // Bits 3..5 of the first byte give the physical channel index (0..7). Indexes
                     // of 6 or 7 would fail the AIChannels lookup below and land in the general
                     // catch.
-                    inChannel = (myDataRead[ix] & (uint)Mask.CHANNEL_MASK)>>3;
+                    inChannel = (myDataRead[ix] & (uint)Mask.CHANNEL_MASK) >> (int)BitPosition.CHANNEL_BITS_POS;
                     // The range code sits in the low three bits of the first byte and matches the
                     // 3-bit RangeIndex packed into SoftSpan. 0 means the channel is disabled.
                     inRange = myDataRead[ix] & (uint)(Mask.MUX_MASK | Mask.START_MASK | Mask.CLOCK_MASK);
@@ -444,7 +443,7 @@ namespace EvmeVia.Hardware.HarpiaDaq
                     // Scales to a fraction of full code, then multiplies by the span width in
                     // Item3. For example, on range 6 (span 20) a code of 0x1FFFF gives about +10
                     // V.
-                    converted = sign * probe / (double)0x3FFFF;
+                    converted = sign * probe / 0x3FFFF;
                     // The range is indexed from the per-sample range bits, not from the channel's
                     // configured RangeIndex. A range code of 0 therefore indexes the zero tuple
                     // before the throw below.
@@ -531,11 +530,11 @@ namespace EvmeVia.Hardware.HarpiaDaq
                 {
                     var rxStatus = FtdiDevice.GetRxBytesAvailable(ref rxBytesAwaiting);
                     var txStatus = FtdiDevice.GetTxBytesWaiting(ref txBytesAwaiting);
-                    if ((uint)rxStatus != 0)
+                    if (rxStatus != FTDI.FT_STATUS.FT_OK)
                     {
                         throw new DaqException("FTDI GetRxBytesAwaiting not OK");
                     }
-                    if ((uint)txStatus != 0)
+                    if (txStatus != FTDI.FT_STATUS.FT_OK)
                     {
                         throw new DaqException("FTDI GetTxBytesAwaiting not OK");
                     }
@@ -553,14 +552,13 @@ namespace EvmeVia.Hardware.HarpiaDaq
                     }
                     if (rxBytesAwaiting == 0) continue;
                     outBytes = new byte[rxBytesAwaiting];
-                    uint length =rxBytesAwaiting;
                     uint bytesRead = 0;
                     // The read is rounded down to whole 3-byte samples, so a chunk never ends
                     // mid-sample. Any leftover bytes stay in the driver buffer for the next pass.
                     // For example, with 3000 bytes waiting, all 3000 are read; with 3001 waiting,
                     // 3000 are read.
-                    ftStatus = this.FtdiDevice.Read(outBytes, (length/3)*3, ref bytesRead);
-                    if ((uint)ftStatus !=0)
+                    ftStatus = this.FtdiDevice.Read(outBytes, (rxBytesAwaiting/3)*3, ref bytesRead);
+                    if (ftStatus != FTDI.FT_STATUS.FT_OK)
                     {
                         throw new DaqException("Cannot read from FTDI");
                     }
@@ -573,9 +571,9 @@ namespace EvmeVia.Hardware.HarpiaDaq
                         // This uses the same 3-byte sample layout as the serial readout: an 18-bit
                         // code split across the three bytes, with range and channel in the low
                         // bits of the first byte.
-                        inWord = (((ulong)outBytes[ix + 2]) << 10) | (((ulong)outBytes[ix + 1]) << 2) | (uint)((((uint)outBytes[ix]) & 0xC0) >> 6);
-                        inChannel = (uint)(outBytes[ix] & (uint)Mask.CHANNEL_MASK) >> 3;
-                        inRange = (uint)(outBytes[ix] & (uint)(Mask.MUX_MASK | Mask.START_MASK | Mask.CLOCK_MASK));
+                        inWord = (((ulong)outBytes[ix + 2]) << 10) | (((ulong)outBytes[ix + 1]) << 2) | (((uint)outBytes[ix] & 0xC0) >> 6);
+                        inChannel = (outBytes[ix] & (uint)Mask.CHANNEL_MASK) >> (int)BitPosition.CHANNEL_BITS_POS;
+                        inRange = outBytes[ix] & (uint)(Mask.MUX_MASK | Mask.START_MASK | Mask.CLOCK_MASK);
                         sign = 1;
                         probe = (inWord & 0x3FFFF);
 
@@ -589,10 +587,10 @@ namespace EvmeVia.Hardware.HarpiaDaq
                                 sign = -1;
                             }
                         }
-                        converted = sign * probe / (double)0x3FFFF;
+                        converted = sign * probe / 0x3FFFF;
                         converted *= this.AIChannels[(int)inChannel].SupportedRanges[(int)inRange].Item3;
                         if (inRange == 0) throw new DaqException("SoftSpan error");
-                        if ((int)inChannel < count.Count())
+                        if (inChannel < count.Count())
                         {
                             position = count[inChannel];
                             count[inChannel]++;
@@ -665,15 +663,14 @@ namespace EvmeVia.Hardware.HarpiaDaq
             // this acquisition.
             this.FtdiDevice.Purge((uint)(FTDI.FT_PURGE.FT_PURGE_RX | FTDI.FT_PURGE.FT_PURGE_TX));
             
-            var bytes = data.Length;
             var rx = this.FtdiDevice.GetRxBytesAvailable(ref bytesAwaiting);
             var tx = this.FtdiDevice.GetTxBytesWaiting(ref txBytesWaiting);
             // The config is sent only when both driver queues are confirmed empty. Otherwise
             // arming fails rather than mixing old data with new.
-            if (rx==0 && tx==0 && bytesAwaiting==0 && txBytesWaiting==0)
+            if (rx == FTDI.FT_STATUS.FT_OK && tx == FTDI.FT_STATUS.FT_OK && bytesAwaiting==0 && txBytesWaiting==0)
             {
-                ftStatus = FtdiDevice.Write(data, bytes, ref txBytesWaiting);
-                if ((uint)ftStatus != 0)
+                ftStatus = FtdiDevice.Write(data, data.Length, ref txBytesWaiting);
+                if (ftStatus != FTDI.FT_STATUS.FT_OK)
                 {
                     throw new DaqException("Cannot write config to FTDI");
                 }
@@ -690,7 +687,7 @@ namespace EvmeVia.Hardware.HarpiaDaq
             FTDI.FT_STATUS ftStatus = 0;
             FTDI ftdiDevice = new FTDI();
             ftStatus = ftdiDevice.GetNumberOfDevices(ref numDevs);
-            if ((uint)ftStatus !=0)
+            if (ftStatus != FTDI.FT_STATUS.FT_OK)
             {
                 throw new DaqException("Error while getting number of FTDI devices");
             }
@@ -716,7 +713,7 @@ namespace EvmeVia.Hardware.HarpiaDaq
                            serialNumber,
                            GetProductNumber(serialNumber, deviceInformationList[i].Description.Substring(0, deviceInformationList[i].Description.Length - 2)),
                            $"Dev{deviceNumber}",
-                           (int)i, (int)j)
+                           i, j)
                         {
                             DeviceType = (int)deviceInformationList[i].Type
                         });
@@ -924,7 +921,7 @@ namespace EvmeVia.Hardware.HarpiaDaq
                 
                 RangeIndex = rangeIndex;
                 // Range 0 is what disabled means, and every other range counts as enabled.
-                IsEnabled = (RangeIndex == 0) ? false : true;
+                IsEnabled = RangeIndex != 0;
                 MinimumValue = SupportedRanges[RangeIndex].Item1;
                 MaximumValue = SupportedRanges[RangeIndex].Item2;
                 return true;
