@@ -109,7 +109,7 @@ namespace EvmeVia.Hardware.HarpiaDaq
         /// <summary>
         /// With the default Pwm of 74 this is 60e6/75 = 800 kHz.
         /// </summary>
-        public double ClockFrequency { get => 60000000 / (((double)Pwm) + 1); }
+        public double ClockFrequency { get => 60000000 / ((double)Pwm + 1); }
         
 
         public double MaxClockFrequency
@@ -192,8 +192,8 @@ namespace EvmeVia.Hardware.HarpiaDaq
 
             // The status of these purges is not captured, so the check below sees the last setup
             // status.
-            this.FtdiDevice.Purge((uint)(FTDI.FT_PURGE.FT_PURGE_RX));
-            this.FtdiDevice.Purge((uint)(FTDI.FT_PURGE.FT_PURGE_TX));
+            this.FtdiDevice.Purge((uint)FTDI.FT_PURGE.FT_PURGE_RX);
+            this.FtdiDevice.Purge((uint)FTDI.FT_PURGE.FT_PURGE_TX);
 
             if (ftStatus != FTDI.FT_STATUS.FT_OK)
             {
@@ -202,7 +202,7 @@ namespace EvmeVia.Hardware.HarpiaDaq
             else
             {
                 this.Connected = true;
-                if (this.Connected == true)
+                if (this.Connected)
                 {
                     try
                     {
@@ -250,7 +250,7 @@ namespace EvmeVia.Hardware.HarpiaDaq
         {
             // Divider for a 60 MHz base, where f = 60e6/(Pwm+1). For example, 1000 Hz gives Pwm
             // 59999.
-            var pwm = (uint)(60000000 / (clockFrequency) - 1);
+            var pwm = (uint)(60000000 / clockFrequency - 1);
             SetPwm(pwm);
         }
 
@@ -726,7 +726,7 @@ namespace EvmeVia.Hardware.HarpiaDaq
         {
             switch (description)
             {
-                case ("Harpia DAQ"): return "E04-561-02";
+                case "Harpia DAQ": return "E04-561-02";
             }
             return "unknown";
         }
